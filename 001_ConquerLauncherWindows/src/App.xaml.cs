@@ -1,4 +1,4 @@
-using Conquer.Launcher.Core;
+using Conquer.Launcher;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;

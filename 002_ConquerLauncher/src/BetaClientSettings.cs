@@ -92,7 +92,7 @@ public sealed class BetaClientSettings
     // only audio is replaced.
     JsonObject rendering = ReadFile("rendering.json") ?? [];
 
-    JsonObject audio = settings["audio"] as JsonObject
+    JsonObject audio = (settings["rendering"] as JsonObject)?["audio"] as JsonObject
       ?? throw new ArgumentException("Missing audio settings.");
     foreach (string volume in new[] { "soundVolume", "musicVolume" })
     {
