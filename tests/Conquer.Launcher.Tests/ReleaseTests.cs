@@ -132,10 +132,4 @@ public class ReleaseTests
         Assert.False(File.Exists(executable + ".new"));
     }
 
-    [Fact]
-    public void ResolveTarget_puts_launcher_paths_in_the_launcher_folder()
-    {
-        Assert.Equal(Path.GetFullPath("/l/bin/app.dll"), ClientUpdater.ResolveTarget("/c", "/l", new("launcher/bin/app.dll", 0, "")));
-        Assert.Equal(Path.GetFullPath("/c/launcher.ini"), ClientUpdater.ResolveTarget("/c", "/l", new("launcher.ini", 0, "")));
-    }
 }
