@@ -131,5 +131,4 @@ public class ReleaseTests
         Assert.Equal("current", File.ReadAllText(executable + ".old"));
         Assert.False(File.Exists(executable + ".new"));
     }
-
 }
