@@ -17,16 +17,16 @@ public sealed class BetaClientSettings
 
   public void SaveDisplay(JsonObject selected)
   {
-    JsonObject request = ReadFile("rendering.json") ?? [];
-    if (request["display"] is not JsonObject display)
+    JsonObject rendering = ReadFile("rendering.json") ?? [];
+    if (rendering["display"] is not JsonObject display)
     {
       display = [];
-      request["display"] = display;
+      rendering["display"] = display;
     }
     // Selected values are deep-cloned because a JsonNode can belong to only one parent; keys not
     // in the selection keep their stored values.
     foreach (var (key, value) in selected) display[key] = value?.DeepClone();
-    WriteFile("rendering.json", request);
+    WriteFile("rendering.json", rendering);
   }
 
   /// <summary>
@@ -44,7 +44,7 @@ public sealed class BetaClientSettings
     ["shortcuts"] = ReadFile("hotbar-shortcuts.json") ?? new()
     {
       ["slots"] = new JsonArray([.. Enumerable.Range(1, 10)
-        .Select(function => (JsonNode)new JsonObject
+        .Select(function => new JsonObject
         {
           ["key"] = $"F{function}",
           ["ctrl"] = false,
@@ -130,7 +130,7 @@ public sealed class BetaClientSettings
   /// </summary>
   public static bool IsPhysicalKey(string? key) => key is "Slash" or "Space" or "ControlLeft" or
     "ControlRight" or "ShiftLeft" or "ShiftRight" or "AltLeft" or "AltRight" ||
-    key is { Length: 4 } storedKey && storedKey.StartsWith("Key", StringComparison.Ordinal) && storedKey[3] is >= 'A' and <= 'Z' ||
+    key is { Length: 4 } letterKey && letterKey.StartsWith("Key", StringComparison.Ordinal) && letterKey[3] is >= 'A' and <= 'Z' ||
     key is { Length: 6 } digitKey && digitKey.StartsWith("Digit", StringComparison.Ordinal) && char.IsAsciiDigit(digitKey[5]) ||
     IsFunctionKey(key);
 
