@@ -28,9 +28,9 @@ public static class GameSetupFile
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(clientDirectory);
-        // Only values 0 to 3 are accepted, meaning the two 800x600 and two 1024x768 modes; the
-        // beta-only resolutions are rejected.
-        if ((int)displayMode is < 0 or > 3)
+        // Only the two 800x600 and two 1024x768 modes are accepted; the beta-only resolutions are
+        // rejected.
+        if (displayMode is < ClientDisplayMode.Windowed800By600 or > ClientDisplayMode.Fullscreen1024By768)
             throw new ArgumentOutOfRangeException(
                 nameof(displayMode),
                 "Stock supports only its four original display modes.");
