@@ -1,4 +1,3 @@
-using Conquer.Launcher;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +6,7 @@ using System.Windows;
 
 namespace Conquer.Launcher.Windows;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -37,11 +36,11 @@ public partial class App : System.Windows.Application
                 }
                 catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
                 {
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         "The launcher was updated but could not restart itself. Please close and open it again.",
                         "Conquer Preservation",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Information);
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Information);
                 }
             }
         }
